@@ -291,7 +291,7 @@ namespace welvalix {
                 } else if (File.Exists(args[i])) {
                     file = args[i];
                 } else if (args[i].StartsWith("-")) {
-                    BoxError("Unkown option:\n"+args[i]+"\n\n"+syntax);
+                    BoxError("Unknown option:\n"+args[i]+"\n\n"+syntax);
                     Environment.Exit(1);
                 } else {
                     server = args[i];
