@@ -215,12 +215,11 @@ namespace welvalix {
             bool loadVNCExt = false;
             bool loadDCVExt = false;
 
-            // The value is the open command, whose first space-separated token is taken as the
-            // program path; quotes are stripped before testing it on disk, so a quoted path
-            // containing spaces is cut at the first space and reads as missing.
+            // The value is the open command: a program path in quotes runs up to the closing
+            // quote, else the first space-separated token is taken as the program path.
             string vncRefFile = (string) Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\vnc_auto_file\\shell\\open\\command",null,"");
             if (!String.IsNullOrEmpty(vncRefFile)) {
-                string[] tokensRef = vncRefFile.Split(new char[] { ' ' });
+                string[] tokensRef = vncRefFile.StartsWith("\"") ? vncRefFile.Substring(1).Split('"') : vncRefFile.Split(new char[] { ' ' });
                 if (!File.Exists(tokensRef[0].Replace("\"", String.Empty))) {
                     loadVNCExt = true;
                 }
@@ -228,7 +227,7 @@ namespace welvalix {
 
             string dcvRefFile = (string) Registry.GetValue("HKEY_CURRENT_USER\\Software\\Classes\\VNC.ConnectionInfo\\shell\\open\\command",null,"");
             if (!String.IsNullOrEmpty(dcvRefFile)) {
-                string[] tokensRef = dcvRefFile.Split(new char[] { ' ' });
+                string[] tokensRef = dcvRefFile.StartsWith("\"") ? dcvRefFile.Substring(1).Split('"') : dcvRefFile.Split(new char[] { ' ' });
                 if (!File.Exists(tokensRef[0].Replace("\"", String.Empty))) {
                     loadDCVExt = true;
                 }
@@ -242,24 +241,23 @@ namespace welvalix {
                 {
                     case DialogResult.Yes:
                         if (loadVNCExt) {
-                            // Each batch stops at the first missing key because DeleteSubKeyTree
-                            // throws, so keys later in the list may survive; the errors are
-                            // swallowed to keep launch going.
+                            // Each listed key that exists is deleted and missing ones are skipped;
+                            // other errors are swallowed to keep launch going.
                             try {
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Applications\welvalix.bat");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\vnc_auto_file");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.vnc");
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Applications\welvalix.bat", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\vnc_auto_file", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.vnc", false);
                             } catch { }
                         }
                         if (loadDCVExt) {
                             try {
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Applications\NICE\WelvaLix");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\RegisteredApplications\WelvaLix");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\DCV.ConnectionInfo");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.dcv");
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\Applications\NICE\WelvaLix", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\RegisteredApplications\WelvaLix", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\DCV.ConnectionInfo", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.dcv", false);
 
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\VNC.ConnectionInfo");
-                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.vnc");
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\VNC.ConnectionInfo", false);
+                                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\.vnc", false);
                             } catch { }
                         }
                         break;
