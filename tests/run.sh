@@ -47,10 +47,9 @@ registry() { # registry KEY VALUE: lays down the default value of HKCU\KEY as Mo
 command_key=software/classes/vnc_auto_file/shell/open/command
 
 # help
-for opt in -h --help; do
-    fresh; run box "$opt"; exits 0; lacks '^arg='
-    done_test "help ($opt)"
-done
+fresh; run box -h; exits 0; lacks '^arg='
+fresh; run box --help; exits 0; lacks '^arg='
+done_test "help: -h, --help"
 
 # a bad command line
 fresh; run box a b c; exits 1; lacks '^arg='
