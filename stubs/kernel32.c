@@ -19,7 +19,7 @@ static char *trim(char *s) {
 
 uint32_t GetPrivateProfileString(const char *section, const char *key, const char *def,
                                  char *buffer, uint32_t size, const char *file) {
-    char line[4096], found[4096];
+    char line[4096];
     const char *value = def ? def : "";
     int in_section = 0;
     FILE *f = file ? fopen(file, "r") : NULL;
@@ -34,7 +34,7 @@ uint32_t GetPrivateProfileString(const char *section, const char *key, const cha
             } else if (in_section && key && (end = strchr(s, '=')) != NULL) {
                 *end = '\0';
                 if (strcasecmp(trim(s), key) == 0) {
-                    value = strcpy(found, trim(end + 1));
+                    value = trim(end + 1);
                     break;
                 }
             }
