@@ -208,7 +208,12 @@ namespace welvalix {
             if (DCV_SERVER != null) {
                 startInfo.Arguments += " "+DCV_SERVER;
             }
-            Process.Start(startInfo);
+            try {
+                Process.Start(startInfo);
+            } catch (Exception e) {
+                BoxError("Cannot start VNC Viewer:\n" + VNC_VIEWER + "\n\n" + e.Message);
+                throw;
+            }
         }
 
         private void cleanupFileAssociation() {
