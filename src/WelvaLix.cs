@@ -31,7 +31,7 @@ namespace welvalix {
         private const string syntax = "Syntax:\nwelvalix" + "\u00A0" + "[-h|--help]" + "\u00A0" + "[--verbose]" + "\u00A0" + "[configfile|server[:display|::port]]";
 
         [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileString")]
-        private static extern uint GetPrivateProfileString (string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnedstring, uint nSize, string lpFileName);
+        private static extern uint GetPrivateProfileString (string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnedString, uint nSize, string lpFileName);
 
         private WelvaLix(string file, string server, bool verbose) {
             VNC_FILE = file;
@@ -241,8 +241,8 @@ namespace welvalix {
             // The user is only asked when a registered handler points to a file that no longer
             // exists; answering No leaves the registry untouched.
             if (loadVNCExt || loadDCVExt) {
-                DialogResult result1 = MessageBox.Show("Do you want to associate .dcv and .vnc file to WelvaLix?", "NICE Viewer File Association", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
-                switch (result1)
+                DialogResult answer = MessageBox.Show("Do you want to associate .dcv and .vnc file to WelvaLix?", "NICE Viewer File Association", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+                switch (answer)
                 {
                     case DialogResult.Yes:
                         if (loadVNCExt) {
