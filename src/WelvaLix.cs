@@ -108,12 +108,12 @@ namespace welvalix {
                 }
 
                 if (found_connection_proxy_server) {
-                    proxy = (connections_proxy_server.Trim()).Split(':');
+                    proxy = connections_proxy_server.Trim().Split(':');
                     if (found_connection_proxy_type) {
                         proxy_type = connections_proxy_type.Trim();
                     }
                 } else if (found_option_proxy_server) {
-                    proxy = (options_proxy_server.Trim()).Split(':');
+                    proxy = options_proxy_server.Trim().Split(':');
                     if (found_option_proxy_type) {
                         proxy_type = options_proxy_type.Trim();
                     }
